@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
+using System.Threading.Tasks;
 using Dorvolio.Core;
 using Xunit;
 
@@ -105,12 +107,107 @@ namespace Dorvolio.Tests
             }
         }
 
+        [Theory]
+        [InlineData(DorvolioClientType.AzureServiceBusServer11, "Azure Service Bus version 1.1")]
+        [InlineData(DorvolioClientType.AzureServiceBusService24, "Azure Service Bus version 2.4")]
+        [InlineData(DorvolioClientType.EasyNetQ40, "EasyNetQ version 0.40")]
+        public void BrokerTypeNamesTheBrokerAndItsVersion(DorvolioClientType clientType, string brokerType)
+        {
+            using (var client = new DorvolioClient(clientType))
+            {
+                Assert.Equal(brokerType, client.BrokerType);
+            }
+        }
+
+        // Azure's rule reads the message properties; EasyNetQ routes by AgencyCode and applies no rule.
+        [Theory]
+        [InlineData(DorvolioClientType.AzureServiceBusServer11, new[] { "EU by key", "EU by dictionary" })]
+        [InlineData(DorvolioClientType.AzureServiceBusService24, new[] { "EU by key", "EU by dictionary" })]
+        [InlineData(DorvolioClientType.EasyNetQ40, new[] { "EU by key", "US by pair", "EU by dictionary" })]
+        public void HeadersReachTheSubscriberWhoseRuleMatches(DorvolioClientType clientType, string[] expected)
+        {
+            using (DorvolioClient client = Connect(clientType))
+            {
+                var received = new ConcurrentQueue<string>();
+                client.Subscribe<TestMessage>(NewQueue(), RuleBinding.Create("AgencyCode = 'EU'"), message => received.Enqueue(message.Text));
+
+                client.Publish(new TestMessage { Text = "EU by key" }, "AgencyCode", "EU");
+                client.Publish(new TestMessage { Text = "US by pair" }, new KeyValuePair<string, object>("AgencyCode", "US"));
+                client.Publish(new TestMessage { Text = "EU by dictionary" }, new Dictionary<string, object> { { "AgencyCode", "EU" } });
+
+                AssertReceived(received, expected);
+            }
+        }
+
+        [Theory]
+        [InlineData(DorvolioClientType.AzureServiceBusServer11, new[] { "EU", "US" })]
+        [InlineData(DorvolioClientType.AzureServiceBusService24, new[] { "EU", "US" })]
+        [InlineData(DorvolioClientType.EasyNetQ40, new[] { "EU", "US", "APAC" })]
+        public void SeveralRulesTakeWhatAnyOfThemTakes(DorvolioClientType clientType, string[] expected)
+        {
+            using (DorvolioClient client = Connect(clientType))
+            {
+                var received = new ConcurrentQueue<string>();
+                RuleBinding[] rules = { RuleBinding.Create("AgencyCode = 'EU'"), RuleBinding.Create("AgencyCode = 'US'") };
+                client.Subscribe<TestMessage>(NewQueue(), rules, message => received.Enqueue(message.Text));
+
+                foreach (string agencyCode in new[] { "EU", "US", "APAC" })
+                    client.Publish(new TestMessage { Text = agencyCode }, "AgencyCode", agencyCode);
+
+                AssertReceived(received, expected);
+            }
+        }
+
+        [Theory]
+        [InlineData(DorvolioClientType.AzureServiceBusServer11)]
+        [InlineData(DorvolioClientType.AzureServiceBusService24)]
+        public void AzureNamedTopicCarriesOnlyItsOwnMessages(DorvolioClientType clientType)
+        {
+            using (DorvolioClient client = Connect(clientType))
+            {
+                var received = new ConcurrentQueue<string>();
+                string topic = NewQueue();
+                client.Subscribe<TestMessage>(topic, NewQueue(), message => received.Enqueue(message.Text));
+
+                client.Publish(new TestMessage { Text = "default topic" });
+                client.Publish(new TestMessage { Text = "named topic" }, topic);
+                client.Publish(new TestMessage { Text = "named topic with a header" }, "AgencyCode", "EU", topic);
+
+                AssertReceived(received, "named topic", "named topic with a header");
+            }
+        }
+
+        [Theory]
+        [InlineData(DorvolioClientType.AzureServiceBusServer11)]
+        [InlineData(DorvolioClientType.AzureServiceBusService24)]
+        [InlineData(DorvolioClientType.EasyNetQ40)]
+        public void AsyncHandlerReceivesPublishedMessages(DorvolioClientType clientType)
+        {
+            using (DorvolioClient client = Connect(clientType))
+            {
+                var received = new ConcurrentQueue<string>();
+                client.SubscribeAsync<TestMessage>(NewQueue(), async message =>
+                {
+                    await Task.Delay(10);
+                    received.Enqueue(message.Text);
+                });
+
+                client.Publish(new TestMessage { Text = "one" });
+                client.Publish(new TestMessage { Text = "two" });
+
+                AssertReceived(received, "one", "two");
+            }
+        }
+
         [Fact]
-        public void EasyNetQRefusesANamedTopic()
+        public void EasyNetQRefusesNamedTopicsAndHeadersWithoutAgencyCode()
         {
             using (DorvolioClient client = Connect(DorvolioClientType.EasyNetQ40))
             {
                 Assert.Throws<NotImplementedException>(() => client.Publish(new TestMessage { Text = "one" }, "elsewhere"));
+                Assert.Throws<NotImplementedException>(() => client.Subscribe<TestMessage>("elsewhere", NewQueue(), message => { }));
+                Assert.Throws<NotImplementedException>(() => client.SubscribeAsync<TestMessage>("elsewhere", NewQueue(), message => Task.FromResult(0)));
+                Assert.Throws<KeyNotFoundException>(() => client.Publish(new TestMessage { Text = "one" }, "Region", "EU"));
             }
         }
     }

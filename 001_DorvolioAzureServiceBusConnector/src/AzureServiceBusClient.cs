@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.ServiceBus;
 using Microsoft.ServiceBus.Messaging;
@@ -40,7 +41,7 @@ namespace Dorvolio.AzureServiceBus.Connector
         {
             get
             {
-                throw new NotImplementedException();
+                return "Azure Service Bus version 1.1";
             }
         }
 
@@ -188,37 +189,37 @@ namespace Dorvolio.AzureServiceBus.Connector
 
         public void Publish<T>(T message, string headerKey, object headerValue) where T : class
         {
-            throw new NotImplementedException();
+            Publish<T>(message, headerKey, headerValue, typeof(T).Name);
         }
 
         public void Publish<T>(T message, KeyValuePair<string, object> header) where T : class
         {
-            throw new NotImplementedException();
+            Publish<T>(message, header, typeof(T).Name);
         }
 
         public void Publish<T>(T message, IDictionary<string, object> headers) where T : class
         {
-            throw new NotImplementedException();
+            Send<T>(typeof(T).Name, message, headers);
         }
 
         public void Publish<T>(T message, string topicExchange) where T : class
         {
-            throw new NotImplementedException();
+            Send<T>(topicExchange, message, null);
         }
 
         public void Publish<T>(T message, string headerKey, object headerValue, string topicExchange) where T : class
         {
-            throw new NotImplementedException();
+            Publish<T>(message, new KeyValuePair<string, object>(headerKey, headerValue), topicExchange);
         }
 
         public void Publish<T>(T message, KeyValuePair<string, object> header, string topicExchange) where T : class
         {
-            throw new NotImplementedException();
+            Send<T>(topicExchange, message, new Dictionary<string, object>() { { header.Key, header.Value } });
         }
 
         public void Publish<T>(T message, IDictionary<string, object> headers, string topicExchange) where T : class
         {
-            throw new NotImplementedException();
+            Send<T>(topicExchange, message, headers);
         }
 
         #endregion
@@ -242,12 +243,12 @@ namespace Dorvolio.AzureServiceBus.Connector
 
         public void Subscribe<T>(string subscriptionQueue, RuleBinding filter, Action<T> handler) where T : class
         {
-            throw new NotImplementedException();
+            Subscribe<T>(typeof(T).Name, subscriptionQueue, filter, handler);
         }
 
         public void Subscribe<T>(string subscriptionQueue, IEnumerable<RuleBinding> filter, Action<T> handler) where T : class
         {
-            throw new NotImplementedException();
+            Subscribe<T>(typeof(T).Name, subscriptionQueue, filter, handler);
         }
 
         public void Subscribe<T>(string topicExchange, string subscriptionQueue, Action<T> handler) where T : class
@@ -289,37 +290,58 @@ namespace Dorvolio.AzureServiceBus.Connector
 
         public void Subscribe<T>(string topicExchange, string subscriptionQueue, IEnumerable<RuleBinding> filter, Action<T> handler) where T : class
         {
-            throw new NotImplementedException();
+            Subscribe<T>(topicExchange, subscriptionQueue, AnyOf(filter), handler);
         }
 
         public void SubscribeAsync<T>(string subscriptionQueue, Func<T, Task> handler)
         {
-            throw new NotImplementedException();
+            SubscribeAsync<T>(typeof(T).Name, subscriptionQueue, handler);
         }
 
         public void SubscribeAsync<T>(string subscriptionQueue, RuleBinding filter, Func<T, Task> handler)
         {
-            throw new NotImplementedException();
+            SubscribeAsync<T>(typeof(T).Name, subscriptionQueue, filter, handler);
         }
 
         public void SubscribeAsync<T>(string subscriptionQueue, IEnumerable<RuleBinding> filter, Func<T, Task> handler)
         {
-            throw new NotImplementedException();
+            SubscribeAsync<T>(typeof(T).Name, subscriptionQueue, filter, handler);
         }
 
         public void SubscribeAsync<T>(string topicExchange, string subscriptionQueue, Func<T, Task> handler)
         {
-            throw new NotImplementedException();
+            SubscribeAsync<T>(topicExchange, subscriptionQueue, AzureRuleBinding.Create(AzureRuleBinding.DefaultName, RuleBinding.MatchAll), handler);
         }
 
         public void SubscribeAsync<T>(string topicExchange, string subscriptionQueue, RuleBinding filter, Func<T, Task> handler)
         {
-            throw new NotImplementedException();
+            lock (TopologyConfigurator.ConfiguratorLock)
+            {
+                SubscriptionClient subscriptionClient = MessagingFactory.CreateSubscriptionClient(
+                    topicPath: topicExchange,
+                    name: subscriptionQueue);
+
+                TopologyConfigurator.CreateTopicAndSubscription(topicExchange, subscriptionQueue, filter.FilterString);
+
+                // The message is completed once the handler's task has ended.
+                OnMessageOptions onMessageOptions = new OnMessageOptions() { AutoComplete = true, MaxConcurrentCalls = 1 };
+                subscriptionClient.OnMessageAsync((msg) => handler.Invoke(msg.GetBody<T>()), onMessageOptions);
+
+                SubscriptionClients.Add(subscriptionClient);
+            }
         }
 
         public void SubscribeAsync<T>(string topicExchange, string subscriptionQueue, IEnumerable<RuleBinding> filter, Func<T, Task> handler)
         {
-            throw new NotImplementedException();
+            SubscribeAsync<T>(topicExchange, subscriptionQueue, AnyOf(filter), handler);
+        }
+
+        /// <summary>
+        /// One rule that takes a message any of the filters takes: "(a) OR (b)".
+        /// </summary>
+        private static RuleBinding AnyOf(IEnumerable<RuleBinding> filter)
+        {
+            return AzureRuleBinding.Create(AzureRuleBinding.DefaultName, String.Join(" OR ", filter.Select(rule => "(" + rule.FilterString + ")")));
         }
 
         #endregion

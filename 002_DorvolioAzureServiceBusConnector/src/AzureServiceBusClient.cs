@@ -2,6 +2,7 @@ using System;
 using System.Net.NetworkInformation;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.ServiceBus;
 using Microsoft.ServiceBus.Messaging;
@@ -65,7 +66,7 @@ namespace Dorvolio.AzureServiceBus.Connector
         /// </summary>
         public string BrokerType
         {
-            get { throw new NotImplementedException(); }
+            get { return "Azure Service Bus version 2.4"; }
         }
 
         /// <summary>
@@ -224,37 +225,37 @@ namespace Dorvolio.AzureServiceBus.Connector
 
         public void Publish<T>(T message, string headerKey, object headerValue) where T : class
         {
-            throw new NotImplementedException();
+            Publish(message, headerKey, headerValue, typeof(T).Name);
         }
 
         public void Publish<T>(T message, KeyValuePair<string, object> header) where T : class
         {
-            throw new NotImplementedException();
+            Publish(message, header, typeof(T).Name);
         }
 
         public void Publish<T>(T message, IDictionary<string, object> headers) where T : class
         {
-            throw new NotImplementedException();
+            Send(typeof(T).Name, message, headers);
         }
 
         public void Publish<T>(T message, string topicExchange) where T : class
         {
-            throw new NotImplementedException();
+            Send(topicExchange, message, null);
         }
 
         public void Publish<T>(T message, string headerKey, object headerValue, string topicExchange) where T : class
         {
-            throw new NotImplementedException();
+            Publish(message, new KeyValuePair<string, object>(headerKey, headerValue), topicExchange);
         }
 
         public void Publish<T>(T message, KeyValuePair<string, object> header, string topicExchange) where T : class
         {
-            throw new NotImplementedException();
+            Send(topicExchange, message, new Dictionary<string, object> { { header.Key, header.Value } });
         }
 
         public void Publish<T>(T message, IDictionary<string, object> headers, string topicExchange) where T : class
         {
-            throw new NotImplementedException();
+            Send(topicExchange, message, headers);
         }
 
         /// <summary>
@@ -278,12 +279,12 @@ namespace Dorvolio.AzureServiceBus.Connector
 
         public void Subscribe<T>(string subscriptionQueue, RuleBinding filter, Action<T> handler) where T : class
         {
-            throw new NotImplementedException();
+            Subscribe(typeof(T).Name, subscriptionQueue, filter, handler);
         }
 
         public void Subscribe<T>(string subscriptionQueue, IEnumerable<RuleBinding> filter, Action<T> handler) where T : class
         {
-            throw new NotImplementedException();
+            Subscribe(typeof(T).Name, subscriptionQueue, filter, handler);
         }
 
         public void Subscribe<T>(string topicExchange, string subscriptionQueue, Action<T> handler) where T : class
@@ -333,37 +334,54 @@ namespace Dorvolio.AzureServiceBus.Connector
 
         public void Subscribe<T>(string topicExchange, string subscriptionQueue, IEnumerable<RuleBinding> filter, Action<T> handler) where T : class
         {
-            throw new NotImplementedException();
+            Subscribe(topicExchange, subscriptionQueue, AnyOf(filter), handler);
         }
 
         public void SubscribeAsync<T>(string subscriptionQueue, Func<T, Task> handler)
         {
-            throw new NotImplementedException();
+            SubscribeAsync(typeof(T).Name, subscriptionQueue, handler);
         }
 
         public void SubscribeAsync<T>(string subscriptionQueue, RuleBinding filter, Func<T, Task> handler)
         {
-            throw new NotImplementedException();
+            SubscribeAsync(typeof(T).Name, subscriptionQueue, filter, handler);
         }
 
         public void SubscribeAsync<T>(string subscriptionQueue, IEnumerable<RuleBinding> filter, Func<T, Task> handler)
         {
-            throw new NotImplementedException();
+            SubscribeAsync(typeof(T).Name, subscriptionQueue, filter, handler);
         }
 
         public void SubscribeAsync<T>(string topicExchange, string subscriptionQueue, Func<T, Task> handler)
         {
-            throw new NotImplementedException();
+            SubscribeAsync(topicExchange, subscriptionQueue, AzureRuleBinding.Create(AzureRuleBinding.DefaultName, AzureRuleBinding.MatchAll), handler);
         }
 
         public void SubscribeAsync<T>(string topicExchange, string subscriptionQueue, RuleBinding filter, Func<T, Task> handler)
         {
-            throw new NotImplementedException();
+            lock (TopologyConfigurator.ConfiguratorLock)
+            {
+                var azureSubscriptionClient   = MessagingFactory.CreateSubscriptionClient(topicExchange, subscriptionQueue);
+                this.TopologyConfigurator.CreateTopicAndSubscription(topicExchange, subscriptionQueue, filter.FilterString);
+                // The message is completed once the handler's task has ended.
+                var messageAndSessionOptions  = new OnMessageOptions { AutoComplete = true, MaxConcurrentCalls = 1 };
+                azureSubscriptionClient.OnMessageAsync(
+                    msg => handler.Invoke(msg.GetBody<T>()), messageAndSessionOptions);
+                SubscriptionClients.Add(azureSubscriptionClient);
+            }
         }
 
         public void SubscribeAsync<T>(string topicExchange, string subscriptionQueue, IEnumerable<RuleBinding> filter, Func<T, Task> handler)
         {
-            throw new NotImplementedException();
+            SubscribeAsync(topicExchange, subscriptionQueue, AnyOf(filter), handler);
+        }
+
+        /// <summary>
+        /// Several rules make one, which takes a message any of them takes: "(a) OR (b)".
+        /// </summary>
+        private static RuleBinding AnyOf(IEnumerable<RuleBinding> filter)
+        {
+            return AzureRuleBinding.Create(AzureRuleBinding.DefaultName, String.Join(" OR ", filter.Select(rule => "(" + rule.FilterString + ")")));
         }
 
         private void DisposeSubscriptionClients()

@@ -17,7 +17,7 @@ namespace Dorvolio.EasyNetQ.Connector
         /// </summary>
         private bool _canInitialize = true;
 
-        public string BrokerType { get { throw new NotImplementedException(); } }
+        public string BrokerType { get { return "EasyNetQ version 0.40"; } }
 
         private string _BrokerHost = "localhost";
         public string BrokerHost
@@ -237,7 +237,7 @@ namespace Dorvolio.EasyNetQ.Connector
         public void Subscribe<T>(string queue, IEnumerable<RuleBinding> filter, Action<T> handler)
             where T : class
         {
-            throw new NotImplementedException();
+            Subscribe<T>(null, queue, filter, handler);
         }
 
         // Not supported
@@ -264,40 +264,49 @@ namespace Dorvolio.EasyNetQ.Connector
             bus.Subscribe<T>(queue, handler);
         }
 
+        // Not supported
         public void Subscribe<T>(string topic, string queue, IEnumerable<RuleBinding> filter, Action<T> handler)
            where T : class
         {
-            throw new NotImplementedException();
+            // The filter is not applied, as in the single-rule overload.
+            Subscribe<T>(topic, queue, RuleBinding.Create(RuleBinding.MatchAll), handler);
         }
 
         public void SubscribeAsync<T>(string subscriptionQueue, Func<T, Task> handler)
         {
-            throw new NotImplementedException();
+            SubscribeAsync<T>(null, subscriptionQueue, handler);
         }
 
         public void SubscribeAsync<T>(string subscriptionQueue, RuleBinding filter, Func<T, Task> handler)
         {
-            throw new NotImplementedException();
+            SubscribeAsync<T>(null, subscriptionQueue, filter, handler);
         }
 
         public void SubscribeAsync<T>(string subscriptionQueue, IEnumerable<RuleBinding> filter, Func<T, Task> handler)
         {
-            throw new NotImplementedException();
+            SubscribeAsync<T>(null, subscriptionQueue, filter, handler);
         }
 
+        // Not supported
         public void SubscribeAsync<T>(string topicExchange, string subscriptionQueue, Func<T, Task> handler)
         {
-            throw new NotImplementedException();
+            SubscribeAsync<T>(topicExchange, subscriptionQueue, RuleBinding.Create(RuleBinding.MatchAll), handler);
         }
 
+        // Not supported
         public void SubscribeAsync<T>(string topicExchange, string subscriptionQueue, RuleBinding filter, Func<T, Task> handler)
         {
-            throw new NotImplementedException();
+            if (topicExchange != null)
+                throw new NotImplementedException("EasyNetQ does not support subscribing to a specified Exchange. The Exchange name is auto-generated via a coded naming convention derived from the type name of the message being subscribed to.");
+
+            // As in Subscribe, the filter is not applied.
+            bus.SubscribeAsync<T>(subscriptionQueue, handler);
         }
 
+        // Not supported
         public void SubscribeAsync<T>(string topicExchange, string subscriptionQueue, IEnumerable<RuleBinding> filter, Func<T, Task> handler)
         {
-            throw new NotImplementedException();
+            SubscribeAsync<T>(topicExchange, subscriptionQueue, RuleBinding.Create(RuleBinding.MatchAll), handler);
         }
 
         #endregion

@@ -107,7 +107,7 @@ namespace EasyNetQ
 
         public void Subscribe<T>(string subscriptionId, Action<T> onMessage) where T : class
         {
-            Consume<T>(subscriptionId, message =>
+            SubscribeAsync<T>(subscriptionId, message =>
             {
                 onMessage(message);
                 return Task.FromResult(0);
@@ -118,7 +118,7 @@ namespace EasyNetQ
         /// Handlers under one subscription id share its queue's messages; each message is
         /// acknowledged once its handler's task has ended, and one whose handler fails is rejected.
         /// </summary>
-        private void Consume<T>(string subscriptionId, Func<T, Task> onMessage)
+        public void SubscribeAsync<T>(string subscriptionId, Func<T, Task> onMessage)
         {
             IModel channel;
             lock (sync)

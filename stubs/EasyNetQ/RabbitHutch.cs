@@ -15,6 +15,8 @@ namespace EasyNetQ
         void Publish<T>(T message, string topic) where T : class;
 
         void Subscribe<T>(string subscriptionId, Action<T> onMessage) where T : class;
+
+        void SubscribeAsync<T>(string subscriptionId, Func<T, Task> onMessage);
     }
 
     public interface IEasyNetQLogger

@@ -120,7 +120,7 @@ namespace Microsoft.ServiceBus.Messaging
 
         public void OnMessage(Action<BrokeredMessage> callback, OnMessageOptions options)
         {
-            Pump(message =>
+            OnMessageAsync(message =>
             {
                 callback(message);
                 return Task.FromResult(0);
@@ -129,9 +129,9 @@ namespace Microsoft.ServiceBus.Messaging
 
         /// <summary>
         /// Hands the subscription's messages to the callback on background threads, at most
-        /// MaxConcurrentCalls at a time, until Close.
+        /// MaxConcurrentCalls at a time, until Close; a message is done when its task has ended.
         /// </summary>
-        private void Pump(Func<BrokeredMessage, Task> callback, OnMessageOptions options)
+        public void OnMessageAsync(Func<BrokeredMessage, Task> callback, OnMessageOptions options)
         {
             Subscription subscription = broker.FindSubscription(topicPath, name);
             if (subscription == null)
