@@ -78,12 +78,6 @@ namespace Microsoft.ServiceBus.Messaging
 
     public class OnMessageOptions
     {
-        public OnMessageOptions()
-        {
-            AutoComplete = true;
-            MaxConcurrentCalls = 1;
-        }
-
         /// <summary>
         /// A message is completed, and so removed, when the callback returns.
         /// </summary>
