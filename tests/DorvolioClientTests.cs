@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Dorvolio.Core;
@@ -79,6 +80,27 @@ namespace Dorvolio.Tests
         [Theory]
         [InlineData(DorvolioClientType.AzureServiceBusServer11)]
         [InlineData(DorvolioClientType.AzureServiceBusService24)]
+        public void AzureClientReachesTheBrokerHostItIsGiven(DorvolioClientType clientType)
+        {
+            using (DorvolioClient local = Connect(clientType))
+            using (var remote = new DorvolioClient(clientType))
+            {
+                remote.Initialize(properties => properties.BrokerHost = "remote-broker");
+                var localReceived = new ConcurrentQueue<string>();
+                var remoteReceived = new ConcurrentQueue<string>();
+                local.Subscribe<TestMessage>(NewQueue(), message => localReceived.Enqueue(message.Text));
+                remote.Subscribe<TestMessage>(NewQueue(), message => remoteReceived.Enqueue(message.Text));
+
+                remote.Publish(new TestMessage { Text = "remote" });
+
+                AssertReceived(remoteReceived, "remote");
+                Assert.Empty(localReceived);
+            }
+        }
+
+        [Theory]
+        [InlineData(DorvolioClientType.AzureServiceBusServer11)]
+        [InlineData(DorvolioClientType.AzureServiceBusService24)]
         public void AzureInitializeRefusesAMalformedPortOrTimeout(DorvolioClientType clientType)
         {
             using (var client = new DorvolioClient(clientType))
@@ -123,7 +145,7 @@ namespace Dorvolio.Tests
         [Theory]
         [InlineData(DorvolioClientType.AzureServiceBusServer11, new[] { "EU by key", "EU by dictionary" })]
         [InlineData(DorvolioClientType.AzureServiceBusService24, new[] { "EU by key", "EU by dictionary" })]
-        [InlineData(DorvolioClientType.EasyNetQ40, new[] { "EU by key", "US by pair", "EU by dictionary" })]
+        [InlineData(DorvolioClientType.EasyNetQ40, new[] { "EU by key", "US by pair", "EU by dictionary", "EU by region" })]
         public void HeadersReachTheSubscriberWhoseRuleMatches(DorvolioClientType clientType, string[] expected)
         {
             using (DorvolioClient client = Connect(clientType))
@@ -134,8 +156,20 @@ namespace Dorvolio.Tests
                 client.Publish(new TestMessage { Text = "EU by key" }, "AgencyCode", "EU");
                 client.Publish(new TestMessage { Text = "US by pair" }, new KeyValuePair<string, object>("AgencyCode", "US"));
                 client.Publish(new TestMessage { Text = "EU by dictionary" }, new Dictionary<string, object> { { "AgencyCode", "EU" } });
+                client.Publish(new TestMessage { Text = "EU by region" }, "Region", "EU");
 
                 AssertReceived(received, expected);
+            }
+        }
+
+        [Theory]
+        [InlineData(DorvolioClientType.AzureServiceBusServer11)]
+        [InlineData(DorvolioClientType.AzureServiceBusService24)]
+        public void AzurePublishThrowsWhenTheBrokerRefusesTheMessage(DorvolioClientType clientType)
+        {
+            using (DorvolioClient client = Connect(clientType))
+            {
+                Assert.Throws<SerializationException>(() => client.Publish(new TestMessage { Text = "one" }, "Order", new TestMessage()));
             }
         }
 
@@ -200,14 +234,13 @@ namespace Dorvolio.Tests
         }
 
         [Fact]
-        public void EasyNetQRefusesNamedTopicsAndHeadersWithoutAgencyCode()
+        public void EasyNetQRefusesNamedTopics()
         {
             using (DorvolioClient client = Connect(DorvolioClientType.EasyNetQ40))
             {
                 Assert.Throws<NotImplementedException>(() => client.Publish(new TestMessage { Text = "one" }, "elsewhere"));
                 Assert.Throws<NotImplementedException>(() => client.Subscribe<TestMessage>("elsewhere", NewQueue(), message => { }));
                 Assert.Throws<NotImplementedException>(() => client.SubscribeAsync<TestMessage>("elsewhere", NewQueue(), message => Task.FromResult(0)));
-                Assert.Throws<KeyNotFoundException>(() => client.Publish(new TestMessage { Text = "one" }, "Region", "EU"));
             }
         }
     }

@@ -173,7 +173,8 @@ namespace Dorvolio.AzureServiceBus.Connector
                     }
                 }
 
-                topicClient.SendAsync(brokeredMessage);
+                // Waited on, so a send the broker refuses throws here instead of being lost.
+                topicClient.SendAsync(brokeredMessage).GetAwaiter().GetResult();
             }
         }
 
@@ -379,11 +380,18 @@ namespace Dorvolio.AzureServiceBus.Connector
             builder.OperationTimeout = TimeSpan.Parse(OperationTimeout);
             builder.ManagementPort = int.Parse(ManagementPort);
             builder.RuntimePort = int.Parse(MessagingPort);
+            if (!String.IsNullOrEmpty(UserId))
+            {
+                builder.OAuthUsername = UserId;
+                builder.OAuthPassword = new System.Net.NetworkCredential(UserId, Password).SecurePassword;
+            }
 
+            // The default host, localhost, stands for this machine under its full name.
+            string host = BrokerHost == "localhost" ? GetLocalhostFqdn : BrokerHost;
             Uri serviceBusUri = new UriBuilder()
             {
                 Scheme = "sb",
-                Host = GetLocalhostFqdn,
+                Host = host,
                 Port = int.Parse(MessagingPort),
                 Path = Namespace
             }.Uri;
@@ -392,15 +400,18 @@ namespace Dorvolio.AzureServiceBus.Connector
             Uri managementUri = new UriBuilder()
             {
                 Scheme = Uri.UriSchemeHttps,
-                Host = GetLocalhostFqdn,
+                Host = host,
                 Port = int.Parse(ManagementPort),
                 Path = Namespace
             }.Uri;
             builder.StsEndpoints.Add(managementUri);
 
-            MessagingFactory = MessagingFactory.CreateFromConnectionString(builder.ToString());
+            // A second Initialize keeps the factory and configurator that the first one built.
+            if (MessagingFactory == null)
+                MessagingFactory = MessagingFactory.CreateFromConnectionString(builder.ToString());
 
-            TopologyConfigurator = TopologyConfigurator.Create(NamespaceManager.CreateFromConnectionString(builder.ToString()));
+            if (TopologyConfigurator == null)
+                TopologyConfigurator = TopologyConfigurator.Create(NamespaceManager.CreateFromConnectionString(builder.ToString()));
         }
 
         #endregion

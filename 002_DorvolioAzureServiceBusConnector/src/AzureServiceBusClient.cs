@@ -71,7 +71,7 @@ namespace Dorvolio.AzureServiceBus.Connector
 
         /// <summary>
         /// The host where the message broker servie is to be found.
-        /// Defaults to the localhost
+        /// Defaults to the localhost, which keeps the namespace's cloud endpoint.
         /// </summary>
         public string BrokerHost
         {
@@ -207,8 +207,8 @@ namespace Dorvolio.AzureServiceBus.Connector
                     foreach (var kvp in properties) azureMessage.Properties.Add(kvp);
                 };
 
-                // Asynchronous send will not fill the outbound message queue
-                azureTopicClient.SendAsync(azureMessage);
+                // Waited on, so a send the broker refuses throws here instead of being lost.
+                azureTopicClient.SendAsync(azureMessage).GetAwaiter().GetResult();
             }
         }
 
@@ -415,17 +415,17 @@ namespace Dorvolio.AzureServiceBus.Connector
             serviceBuilder.SharedSecretIssuerName    = UserId;
             serviceBuilder.SharedSecretIssuerSecret  = Password;
 
-            var endpoint = new UriBuilder
-            {
-                Scheme = "sb",
-                Host = String.Format("{0}.servicebus.windows.net", Namespace),
-            };
+            // The default host, localhost, keeps the namespace's cloud endpoint; an assigned host is
+            // reached on the messaging port, with the namespace as its path.
+            var endpoint = BrokerHost == "localhost"
+                ? new UriBuilder { Scheme = "sb", Host = String.Format("{0}.servicebus.windows.net", Namespace) }
+                : new UriBuilder { Scheme = "sb", Host = BrokerHost, Port = Int32.Parse(MessagingPort), Path = Namespace };
             serviceBuilder.Endpoints.Add(endpoint.Uri);
 
             // Messaging and management share one connection string, so both reach the same
-            // namespace with the same credentials.
-            MessagingFactory = MessagingFactory.CreateFromConnectionString(serviceBuilder.ToString());
-            this.TopologyConfigurator = TopologyConfigurator.Create(NamespaceManager.CreateFromConnectionString(serviceBuilder.ToString()));
+            // namespace with the same credentials. A second Initialize keeps the ones the first built.
+            if (MessagingFactory == null) MessagingFactory = MessagingFactory.CreateFromConnectionString(serviceBuilder.ToString());
+            if (this.TopologyConfigurator == null) this.TopologyConfigurator = TopologyConfigurator.Create(NamespaceManager.CreateFromConnectionString(serviceBuilder.ToString()));
         }
 
         public void Initialize(Action<IDorvolioProperties> action)

@@ -157,6 +157,9 @@ namespace Dorvolio.AzureServiceBus.Connector
         {
             lock (ConfiguratorLock)
             {
+                // A missing topic has nothing to delete, as in the other delete methods.
+                if (!NamespaceManager.TopicExists(topicPath)) return;
+
                 // Delete all existing Subscriptions in this exchange
                 foreach (var subscription in NamespaceManager.GetSubscriptions(topicPath))
                 {

@@ -203,11 +203,13 @@ namespace Dorvolio.EasyNetQ.Connector
                 }
                 else
                 {
-                    // A non-empty dictionary must hold an "AgencyCode" entry with a non-null
-                    // value, or the indexer or ToString throws. Any other keys are ignored, and
-                    // the code reaches EasyNetQ as the topic that routes the message.
-                    string agencyCode = headers["AgencyCode"].ToString();
-                    bus.Publish<T>(message, agencyCode);
+                    // An "AgencyCode" entry reaches EasyNetQ as the topic that routes the message;
+                    // without one the message goes without a topic. Any other keys are ignored.
+                    object agencyCode;
+                    if (headers.TryGetValue("AgencyCode", out agencyCode))
+                        bus.Publish<T>(message, agencyCode.ToString());
+                    else
+                        bus.Publish<T>(message);
                 }
             }
             catch (Exception ex)
@@ -353,8 +355,9 @@ namespace Dorvolio.EasyNetQ.Connector
 
             EasyNetQNullLogger logger = new EasyNetQNullLogger();
             // This registration replaces the logger EasyNetQ would otherwise resolve for
-            // IEasyNetQLogger.
-            bus = RabbitHutch.CreateBus(Uri, sr => sr.Register<IEasyNetQLogger>(log => logger));
+            // IEasyNetQLogger. A second Initialize keeps the bus the first one created.
+            if (bus == null)
+                bus = RabbitHutch.CreateBus(Uri, sr => sr.Register<IEasyNetQLogger>(log => logger));
 
             int timeoutSeconds;
             // A plain integer counts seconds and anything else must parse as a TimeSpan, so "90"

@@ -7,6 +7,7 @@ namespace Microsoft.ServiceBus.Messaging
     using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Runtime.Serialization;
 
     internal class Broker
     {
@@ -91,11 +92,21 @@ namespace Microsoft.ServiceBus.Messaging
         }
 
         /// <summary>
+        /// The types, beside the primitive ones, that a message property may carry.
+        /// </summary>
+        private static readonly Type[] PropertyTypes = { typeof(string), typeof(decimal), typeof(Guid), typeof(DateTime), typeof(DateTimeOffset), typeof(TimeSpan), typeof(Uri) };
+
+        /// <summary>
         /// Puts a copy of the message into every subscription of the topic whose rule matches the
-        /// message's properties.
+        /// message's properties; a property of any other type refuses the message.
         /// </summary>
         internal void Send(string topicPath, BrokeredMessage message)
         {
+            foreach (KeyValuePair<string, object> property in message.Properties)
+            {
+                if (property.Value != null && !property.Value.GetType().IsPrimitive && Array.IndexOf(PropertyTypes, property.Value.GetType()) < 0)
+                    throw new SerializationException(string.Format("The property '{0}' has the unsupported type {1}.", property.Key, property.Value.GetType()));
+            }
             lock (topics)
             {
                 foreach (Subscription subscription in Topic(topicPath).Values)

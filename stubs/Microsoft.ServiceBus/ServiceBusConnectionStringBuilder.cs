@@ -5,6 +5,8 @@ namespace Microsoft.ServiceBus
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Net;
+    using System.Security;
 
     /// <summary>
     /// Renders the settings it is given as "Key=value;..." text, which MessagingFactory and
@@ -32,12 +34,17 @@ namespace Microsoft.ServiceBus
 
         public string SharedSecretIssuerSecret { get; set; }
 
+        public string OAuthUsername { get; set; }
+
+        public SecureString OAuthPassword { get; set; }
+
         public override string ToString()
         {
             return string.Format(
-                "Endpoint={0};StsEndpoint={1};RuntimePort={2};ManagementPort={3};OperationTimeout={4};SharedSecretIssuer={5};SharedSecretValue={6}",
+                "Endpoint={0};StsEndpoint={1};RuntimePort={2};ManagementPort={3};OperationTimeout={4};SharedSecretIssuer={5};SharedSecretValue={6};OAuthUsername={7};OAuthPassword={8}",
                 string.Join(",", Endpoints), string.Join(",", StsEndpoints), RuntimePort, ManagementPort, OperationTimeout,
-                SharedSecretIssuerName, SharedSecretIssuerSecret);
+                SharedSecretIssuerName, SharedSecretIssuerSecret, OAuthUsername,
+                OAuthPassword == null ? null : new NetworkCredential(string.Empty, OAuthPassword).Password);
         }
 
         /// <summary>
