@@ -65,9 +65,8 @@ namespace Dorvolio.AzureServiceBus.Connector
         {
             get
             {
-                string hostName = null;
                 System.Net.NetworkInformation.IPGlobalProperties ipp = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties();
-                hostName = ipp.HostName;
+                string hostName = ipp.HostName;
                 if (!String.IsNullOrWhiteSpace(ipp.DomainName))
                     hostName = hostName + "." + ipp.DomainName;
                 return hostName;
@@ -265,7 +264,6 @@ namespace Dorvolio.AzureServiceBus.Connector
             lock (TopologyConfigurator.ConfiguratorLock)
             {
                 var filterString = filter.FilterString;
-                string subscriptionPath = SubscriptionClient.FormatSubscriptionPath(topicExchange, subscriptionQueue);
 
                 SubscriptionClient subscriptionClient = MessagingFactory.CreateSubscriptionClient(
                     topicPath: topicExchange,
@@ -356,7 +354,6 @@ namespace Dorvolio.AzureServiceBus.Connector
                 SubscriptionClients.TryTake(out subscriptionClient);
                 if (!subscriptionClient.IsClosed)
                     subscriptionClient.Close();
-                subscriptionClient = null;
             }
         }
 
