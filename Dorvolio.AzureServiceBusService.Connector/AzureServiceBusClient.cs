@@ -93,11 +93,10 @@ namespace Dorvolio.AzureServiceBus.Connector
         {
             get
             {
-                string fdqn = null;
                 IPGlobalProperties ipProperties = IPGlobalProperties.GetIPGlobalProperties();
-                fdqn = ipProperties.HostName;
-                if (!string.IsNullOrWhiteSpace(ipProperties.DomainName)) fdqn += ("." + ipProperties.DomainName);
-                return fdqn;
+                string fqdn = ipProperties.HostName;
+                if (!string.IsNullOrWhiteSpace(ipProperties.DomainName)) fqdn += ("." + ipProperties.DomainName);
+                return fqdn;
             }
         }
 
@@ -205,7 +204,7 @@ namespace Dorvolio.AzureServiceBus.Connector
                     // Add additional Dictionary entries to the BrokeredMessage.
                     // Use these entries to set Rules for Subscribers.
                     foreach (var kvp in properties) azureMessage.Properties.Add(kvp);
-                };
+                }
 
                 // Waited on, so a send the broker refuses throws here instead of being lost.
                 azureTopicClient.SendAsync(azureMessage).GetAwaiter().GetResult();
@@ -219,8 +218,8 @@ namespace Dorvolio.AzureServiceBus.Connector
         /// </summary>
         public void Publish<T>(T message) where T : class
         {
-            var defaultExhange = typeof(T).Name;
-            Send(defaultExhange, message, null);
+            var defaultExchange = typeof(T).Name;
+            Send(defaultExchange, message, null);
         }
 
         public void Publish<T>(T message, string headerKey, object headerValue) where T : class
@@ -315,7 +314,6 @@ namespace Dorvolio.AzureServiceBus.Connector
             lock (TopologyConfigurator.ConfiguratorLock)
             {
                 var sqlFilterString           = filter.FilterString;
-                var subQueuePath              = SubscriptionClient.FormatSubscriptionPath(topicExchange, subscriptionQueue);
                 var azureSubscriptionClient   = MessagingFactory.CreateSubscriptionClient(topicExchange, subscriptionQueue);
                 // The topic and subscription are created before OnMessage starts pulling messages
                 // from them.
@@ -324,9 +322,9 @@ namespace Dorvolio.AzureServiceBus.Connector
                 // exception abandons the message for redelivery. MaxConcurrentCalls = 1 hands over
                 // one message at a time per subscription, so the handler needs no locking for that
                 // subscription alone.
-                var messageAndSessionOptions  = new OnMessageOptions { AutoComplete = true, MaxConcurrentCalls = 1 };
+                var onMessageOptions          = new OnMessageOptions { AutoComplete = true, MaxConcurrentCalls = 1 };
                 azureSubscriptionClient.OnMessage(
-                    msg => handler.Invoke(msg.GetBody<T>()), messageAndSessionOptions);
+                    msg => handler.Invoke(msg.GetBody<T>()), onMessageOptions);
                 // Kept so that Dispose can close it, which stops its message pump.
                 SubscriptionClients.Add(azureSubscriptionClient);
             }
@@ -364,9 +362,9 @@ namespace Dorvolio.AzureServiceBus.Connector
                 var azureSubscriptionClient   = MessagingFactory.CreateSubscriptionClient(topicExchange, subscriptionQueue);
                 this.TopologyConfigurator.CreateTopicAndSubscription(topicExchange, subscriptionQueue, filter.FilterString);
                 // The message is completed once the handler's task has ended.
-                var messageAndSessionOptions  = new OnMessageOptions { AutoComplete = true, MaxConcurrentCalls = 1 };
+                var onMessageOptions          = new OnMessageOptions { AutoComplete = true, MaxConcurrentCalls = 1 };
                 azureSubscriptionClient.OnMessageAsync(
-                    msg => handler.Invoke(msg.GetBody<T>()), messageAndSessionOptions);
+                    msg => handler.Invoke(msg.GetBody<T>()), onMessageOptions);
                 SubscriptionClients.Add(azureSubscriptionClient);
             }
         }
@@ -393,7 +391,6 @@ namespace Dorvolio.AzureServiceBus.Connector
                 SubscriptionClient sc = null; 
                 SubscriptionClients.TryTake(out sc);
                 if (!sc.IsClosed) sc.Close();
-                sc = null;
             }            
         }
 
