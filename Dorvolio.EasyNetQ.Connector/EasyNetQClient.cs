@@ -36,9 +36,8 @@ namespace Dorvolio.EasyNetQ.Connector
         {
             get
             {
-                string result = null;
                 IPGlobalProperties properties = IPGlobalProperties.GetIPGlobalProperties();
-                result = properties.HostName;
+                string result = properties.HostName;
                 if (!string.IsNullOrWhiteSpace(properties.DomainName)) result += "." + properties.DomainName;
                 return result;
             }
@@ -339,14 +338,12 @@ namespace Dorvolio.EasyNetQ.Connector
             // Cannot publish properties once initialized.
             _canInitialize = false;
 
-            string Uri;
-
             string isPersistentMessage = "true";
 
             // With the defaults this yields
             // "host=localhost;port=5672;virtualHost=/;username=;password=;requestedHeartbeat=10;persistentMessages=true".
             // Values are inserted verbatim.
-            Uri = string.Format("host={0};port={1};virtualHost={2};username={3};password={4};requestedHeartbeat=10;persistentMessages={5}",
+            string connectionString = string.Format("host={0};port={1};virtualHost={2};username={3};password={4};requestedHeartbeat=10;persistentMessages={5}",
                                 BrokerHost, MessagingPort, Namespace, UserId, Password, isPersistentMessage);
 
             // This runs before RabbitHutch.CreateBus, so a missing or stopped service fails with
@@ -357,7 +354,7 @@ namespace Dorvolio.EasyNetQ.Connector
             // This registration replaces the logger EasyNetQ would otherwise resolve for
             // IEasyNetQLogger. A second Initialize keeps the bus the first one created.
             if (bus == null)
-                bus = RabbitHutch.CreateBus(Uri, sr => sr.Register<IEasyNetQLogger>(log => logger));
+                bus = RabbitHutch.CreateBus(connectionString, sr => sr.Register<IEasyNetQLogger>(log => logger));
 
             int timeoutSeconds;
             // A plain integer counts seconds and anything else must parse as a TimeSpan, so "90"
